@@ -115,7 +115,7 @@ namespace DorreTor
         {
             Trace.Info("LOAD");
 
-            if (AT91Boot.WriteData(APPLET_ADDR, applet) != AT91Boot.ErrCode.SUCCESS)
+            if (AT91Boot.WriteData(APPLET_ADDR, applet) != AT91Boot.ErrCode.AT91C_BOOT_OK)
             {
                 Trace.Error("   Can't write applet!");
                 Trace.Info("Load failed");
@@ -179,7 +179,7 @@ namespace DorreTor
                 return Status.APPLET_FAIL;
             }
 
-            if (AT91Boot.WriteInt(APPLET_CMD_ADDR, (uint)command) != AT91Boot.ErrCode.SUCCESS)
+            if (AT91Boot.WriteInt(APPLET_CMD_ADDR, (uint)command) != AT91Boot.ErrCode.AT91C_BOOT_OK)
             {
                 Trace.Error("Can't write command");
                 return Status.APPLET_FAIL;
@@ -197,7 +197,7 @@ namespace DorreTor
             // Arguments are written from ARGV0 up, one 32-bit word per slot.
             for (int i = 0; i < args.Count; i++)
             {
-                if ((ec = AT91Boot.WriteInt(Args.Address(i), args[i])) != AT91Boot.ErrCode.SUCCESS)
+                if ((ec = AT91Boot.WriteInt(Args.Address(i), args[i])) != AT91Boot.ErrCode.AT91C_BOOT_OK)
                 {
                     Trace.Error("Can't write args");
                     return Status.APPLET_FAIL;
@@ -216,7 +216,7 @@ namespace DorreTor
             {
                 // Outputs are read back from the same slots the inputs used, so the applet
                 // overwrites its inputs.
-                if ((ec = AT91Boot.ReadInt(Args.Address(i), out val)) != AT91Boot.ErrCode.SUCCESS)
+                if ((ec = AT91Boot.ReadInt(Args.Address(i), out val)) != AT91Boot.ErrCode.AT91C_BOOT_OK)
                 {
                     Trace.Error("Can't read args");
                     return Status.APPLET_FAIL;
@@ -233,7 +233,7 @@ namespace DorreTor
             uint tmp;
             AT91Boot.ErrCode ec;
 
-            if ((ec = AT91Boot.Go(APPLET_ADDR)) != AT91Boot.ErrCode.SUCCESS)
+            if ((ec = AT91Boot.Go(APPLET_ADDR)) != AT91Boot.ErrCode.AT91C_BOOT_OK)
             {
                 Trace.Error("Error Running the applet");
                 return Status.APPLET_FAIL;
@@ -248,15 +248,15 @@ namespace DorreTor
             do
             {
                 ec = AT91Boot.ReadInt(APPLET_CMD_ADDR, out tmp);
-            } while (ec == AT91Boot.ErrCode.SUCCESS && tmp != ~(uint)command);
+            } while (ec == AT91Boot.ErrCode.AT91C_BOOT_OK && tmp != ~(uint)command);
 
-            if (ec != AT91Boot.ErrCode.SUCCESS)
+            if (ec != AT91Boot.ErrCode.AT91C_BOOT_OK)
             {
                 Trace.Error("Error polling the end of applet execution");
                 return Status.APPLET_FAIL;
             }
 
-            if ((ec = AT91Boot.ReadInt(APPLET_STATUS_ADDR, out tmp)) != AT91Boot.ErrCode.SUCCESS)
+            if ((ec = AT91Boot.ReadInt(APPLET_STATUS_ADDR, out tmp)) != AT91Boot.ErrCode.AT91C_BOOT_OK)
             {
                 Trace.Error("Error reading the applet status");
                 return Status.APPLET_FAIL;

@@ -210,7 +210,7 @@ namespace DorreTor
 			{
 				Trace.Info( 
 				    "Sent file & memory area " + 
-					"(address: 0x" + AT91Boot.StartAddress.ToString("X") + ", " +
+					"(address: 0x" + Device.IFLASH_ADDR.ToString("X") + ", " +
 					"size: " + file.Length.ToString() + " Bytes) do not match!" );
 				Trace.Fatal( "Failed to verify" );
 				return ErrCode.VERIFICATION_FAILED;
@@ -218,7 +218,7 @@ namespace DorreTor
 
 			Trace.Info(
 				"Sent file & memory area " + 
-				"(address: 0x" + AT91Boot.StartAddress.ToString("X") + ", " +
+				"(address: 0x" + Device.IFLASH_ADDR.ToString("X") + ", " +
 				"size: " + file.Length.ToString() + " Bytes) match exactly!" );
 
 			#endregion
