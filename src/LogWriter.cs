@@ -14,9 +14,9 @@ public static class LogWriter
     public static void Init()
     {
         m_exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-        // The name embeds the start time with day before month, e.g. log_2024-05-03_14-02-07.txt
-        // for 5 March, so names do not sort by date.
-        m_logPath = m_exePath + "\\log_" + DateTime.Now.ToString("yyyy-dd-MM_HH-mm-ss") + ".txt";
+        // The name embeds the start time as year-month-day, e.g. log_2024-03-05_14-02-07.txt
+        // for 5 March, so names sort by date.
+        m_logPath = m_exePath + "\\log_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".txt";
         initialized = true;
     }
     static bool initialized = false;
