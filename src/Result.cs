@@ -1,0 +1,8 @@
+namespace DorreTor
+{
+    public enum Result
+    {
+        DEVICE_SUCCESS,
+        DEVICE_FAIL
+    }
+}
