@@ -233,8 +233,8 @@ namespace DorreTor
             {
                 using (var client = new WebClient())
                 {
-                    // try to connect to google web-server
-                    client.OpenRead("http://www.google.com");
+                    // try to connect to the web server named in the settings
+                    client.OpenRead(Settings.InternetCheckURL);
                     Trace.Info("Connection OK");
                     return true;
                 }

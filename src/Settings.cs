@@ -4,7 +4,8 @@ using System.Drawing;
 namespace DorreTor
 {
     /// <summary>
-    /// This variant's look, and the firmware server's URL from App.config.
+    /// This variant's look, and from App.config the firmware server's URL and the web server that
+    /// the connection check opens.
     /// </summary>
     public static class Settings
     {
@@ -33,5 +34,6 @@ namespace DorreTor
         public static readonly bool ResetButtonVisible = true;
 
         public static readonly string FirmwareURL = ConfigurationManager.AppSettings["FirmwareURL"];
+        public static readonly string InternetCheckURL = ConfigurationManager.AppSettings["InternetCheckURL"];
     }
 }

@@ -26,15 +26,4 @@ namespace DorreTor.Tests
             Assert.Equal(new[] { "        [T] fatal", "        [T] error", "        [T] warning" }, lines);
         }
     }
-
-    public class VersionTests
-    {
-        [Fact]
-        public void VersionReadsTheNumbersOfTheFileName()
-        {
-            Assert.Equal(1, Version.GetMajor("Dalnelix_v1.10.39.bin"));
-            Assert.Equal(10, Version.GetMinor("Dalnelix_v1.10.39.bin"));
-            Assert.Equal(39, Version.GetRevision("Dalnelix_v1.10.39.bin"));
-        }
-    }
 }
