@@ -188,9 +188,9 @@ namespace DorreTor
 			ErrCode ret = Execute( N, Nresponse );
 			if( ret == ErrCode.AT91C_BOOT_OK )
 			{
-				// The expected reply is 0x0A then 0x0D. The port is closed only when neither byte
-				// matches.
-				if( Nresponse[0] != 0x0A && 
+				// The expected reply is 0x0A then 0x0D. The port is closed when either byte
+				// differs.
+				if( Nresponse[0] != 0x0A || 
 					Nresponse[1] != 0x0D )
 				{
 					Trace.Error("No response");
@@ -341,13 +341,14 @@ namespace DorreTor
 			byte[] T = Encoding.ASCII.GetBytes( "T#" );
 			byte[] Tresponse = new byte[3];
 
-			// The expected reply is "\n\r>". The port is closed whatever the result.
+			// The expected reply is "\n\r>"; any wrong byte is no response. The port is closed
+			// whatever the result.
 			ErrCode ret = Execute( T, Tresponse );
 
 			if(ret == ErrCode.AT91C_BOOT_OK )
 			{
-				if( Tresponse[0] != 0x0A && 
-					Tresponse[1] != 0x0D &&
+				if( Tresponse[0] != 0x0A || 
+					Tresponse[1] != 0x0D ||
 					Tresponse[2] != '>' )
 				{
 					Trace.Error("No response");
