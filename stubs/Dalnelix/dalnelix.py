@@ -49,6 +49,14 @@ INIT, FULL_ERASE, WRITE, READ, LOCK, UNLOCK, GPNVM, READ_UNIQUE_ID = 0, 1, 2, 3,
 SUCCESS, WRITE_FAIL, READ_FAIL, PROTECT_FAIL, UNPROTECT_FAIL, ERASE_FAIL, FAIL = 0, 2, 3, 4, 5, 6, 15
 
 
+def write_file(path, data):
+    """Writes a file whole, so that a reader never sees it half written."""
+    temporary = os.path.join(os.path.dirname(path), "." + os.path.basename(path))
+    with open(temporary, "wb") as f:
+        f.write(data)
+    os.replace(temporary, path)
+
+
 def register(wmi_class, name, properties):
     """Writes (or, with no properties, removes) an instance for the WMI stand-in."""
     folder = os.path.join(tempfile.gettempdir(), "wmi", wmi_class)
@@ -58,10 +66,7 @@ def register(wmi_class, name, properties):
         if os.path.exists(path):
             os.remove(path)
         return
-    temporary = os.path.join(os.path.dirname(folder), "." + wmi_class + "." + name)
-    with open(temporary, "w") as f:
-        f.writelines("%s=%s\n" % item for item in properties.items())
-    os.replace(temporary, path)
+    write_file(path, "".join("%s=%s\n" % item for item in properties.items()).encode())
 
 
 class Unit:
@@ -91,15 +96,14 @@ class Unit:
     # State kept for the tests and for a look by hand
 
     def save(self):
-        with open(os.path.join(self.folder, "flash.bin"), "wb") as f:
-            f.write(self.flash)
+        write_file(os.path.join(self.folder, "flash.bin"), self.flash)
         self.save_state()
 
     def save_state(self):
-        with open(os.path.join(self.folder, "state"), "w") as f:
-            f.write("Mode=%s\nGPNVM=%d\nLocked=%s\nResets=%d\nUniqueID=%s\n" % (
+        write_file(os.path.join(self.folder, "state"), (
+            "Mode=%s\nGPNVM=%d\nLocked=%s\nResets=%d\nUniqueID=%s\n" % (
                 self.mode, self.gpnvm, ",".join(str(r) for r in sorted(self.locked)),
-                self.resets, self.unique_id.hex().upper()))
+                self.resets, self.unique_id.hex().upper())).encode())
 
     # Running the firmware: a removable drive
 

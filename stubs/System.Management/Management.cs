@@ -15,7 +15,8 @@ namespace System.Management
         private static readonly string root = Path.Combine(Path.GetTempPath(), "wmi");
 
         /// <summary>
-        /// The instance files of a WMI class; class names are not case-sensitive.
+        /// The instance files of a WMI class, leaving out those being written (".name"); class
+        /// names are not case-sensitive.
         /// </summary>
         internal static string[] Instances(string className)
         {
@@ -25,7 +26,8 @@ namespace System.Management
             }
             string folder = Directory.GetDirectories(root)
                 .FirstOrDefault(d => string.Equals(Path.GetFileName(d), className, StringComparison.OrdinalIgnoreCase));
-            return folder == null ? new string[0] : Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+            return folder == null ? new string[0] : Directory.GetFiles(folder)
+                .Where(f => !Path.GetFileName(f).StartsWith(".")).OrderBy(f => f, StringComparer.Ordinal).ToArray();
         }
     }
 
