@@ -18,7 +18,10 @@ namespace DorreTor
     /// </summary>
     public class Trace
     {
-        private const string INDENT = "    ";
+        /// <summary>
+        /// Spaces per indent level.
+        /// </summary>
+        private const int INDENT = 4;
 
         public static Action<string> WriteLine;
 
@@ -57,12 +60,7 @@ namespace DorreTor
         {
             if (level <= Level)
             {
-                string indent = "";
-                for (int i = 0; i < IndentLevel; i++)
-                {
-                    indent += INDENT;
-                }
-                WriteLine?.Invoke(indent + Format(message));
+                WriteLine?.Invoke(new string(' ', INDENT * IndentLevel) + Format(message));
             }
         }
     }
