@@ -36,8 +36,7 @@ namespace DorreTor.Tests
 
         private static string Folder(params string[] files)
         {
-            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
+            string folder = Unit.NewFolder();
             foreach (string file in files)
             {
                 File.WriteAllBytes(Path.Combine(folder, file), new byte[] { 1, 2, 3 });
