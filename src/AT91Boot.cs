@@ -55,7 +55,7 @@ namespace DorreTor
 
 		// Support functions
 		// Execute quick command
-		private static ErrCode Execute(byte[] command, byte[] response )
+		private static ErrCode Execute(byte[] command, byte[] response, bool unknownLength = false )
 		{
 			if( ! comm.IsOpen )
 			{
@@ -76,7 +76,7 @@ namespace DorreTor
 					// Read may return fewer bytes than asked, so keep reading until the buffer is
 					// full. If the device stops sending, Read throws TimeoutException after
 					// ReadTimeout.
-					if( ( response.Length != comm.ReadBufferSize ) )
+					if( !unknownLength )
 					{
 						do
 						{
@@ -84,11 +84,10 @@ namespace DorreTor
 						}
 						while( offset != response.Length );
 					}
-					else //When the response is as long as comm.ReadBuffSize we need to read in an alternate way
+					else //When the response length is unknown we need to read in an alternate way
 					{
-						// A buffer exactly ReadBufferSize long (0x8000) means the reply length is
-						// unknown. Whatever has arrived after 100 ms is taken in one Read, and the
-						// rest of the buffer stays zero.
+						// Whatever has arrived after 100 ms is taken in one Read, and the rest of
+						// the buffer stays zero.
 						Thread.Sleep( 100 );
 						comm.Read( response, 0, response.Length ); //read all the received data from the serial port
 					}
@@ -164,8 +163,8 @@ namespace DorreTor
 				comm.BaudRate = 921600;
 				comm.ReadTimeout = 1000;
 				comm.WriteTimeout = 1000;
-				// 0x8000 is 32768 bytes. GetVersion sizes its buffer to this so that Execute takes
-				// the timed read path.
+				// 0x8000 is 32768 bytes. GetVersion sizes its buffer to this, as the reply length is
+				// unknown.
 				comm.WriteBufferSize = 0x8000;
 				comm.ReadBufferSize = 0x8000;
 				//Open com
@@ -228,7 +227,7 @@ namespace DorreTor
 			// Send V#
 			byte[] V = Encoding.ASCII.GetBytes( "V#" );
 			byte[] Vresponse = new byte[comm.ReadBufferSize];
-			ErrCode ret = Execute( V, Vresponse );
+			ErrCode ret = Execute( V, Vresponse, true );
 			if(ret == ErrCode.AT91C_BOOT_OK )
 			{
 				// The unfilled tail of the buffer is zero, so trailing '\0's are trimmed along
@@ -323,8 +322,7 @@ namespace DorreTor
 				return ErrCode.AT91C_BOOT_BAD_HANDLE;
 			}
 
-			// The reply fills data exactly. A data array exactly 0x8000 bytes long takes the timed
-			// single-read path in Execute.
+			// The reply fills data exactly.
 			byte[] R = Encoding.ASCII.GetBytes( 'R' + address.ToString("X8") + ',' + data.Length.ToString("X8") + '#' );
 			ErrCode ret = Execute( R, data );
 			return ret;

@@ -149,6 +149,12 @@ namespace DorreTor.Tests
                 Assert.Equal(Result.DEVICE_SUCCESS, Device.Read(memory));
                 Assert.True(memory.All(b => b == 0xFF));
 
+                byte[] data = new byte[0x8000], readBack = new byte[0x8000];
+                new Random(3).NextBytes(data);
+                Assert.Equal(AT91Boot.ErrCode.AT91C_BOOT_OK, AT91Boot.WriteData(0x20420000, data));
+                Assert.Equal(AT91Boot.ErrCode.AT91C_BOOT_OK, AT91Boot.ReadData(0x20420000, readBack));
+                Assert.Equal(data, readBack);
+
                 Assert.Equal(FlashLoader.ErrCode.SUCCESS, FlashLoader.DeviceReset());
                 Unit.WaitFor(() => unit.State["Resets"] == "1");
 
