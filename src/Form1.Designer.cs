@@ -17,6 +17,11 @@ namespace DorreTor
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                fonts.Dispose();
+                System.Array.ForEach(fontMemory, System.Runtime.InteropServices.Marshal.FreeCoTaskMem);
+            }
             base.Dispose(disposing);
         }
 

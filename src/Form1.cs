@@ -24,6 +24,8 @@ namespace DorreTor
         private Point dragCursorPoint;
         private Point dragFormPoint;
         private readonly PrivateFontCollection fonts = new PrivateFontCollection();
+        // The collection reads its fonts from this memory, so Dispose frees it after the collection.
+        private readonly IntPtr[] fontMemory = new IntPtr[2];
         private readonly FontFamily fontFamilyBackground;
         private readonly FontFamily fontFamilyButtons;
 
@@ -41,7 +43,7 @@ namespace DorreTor
             uint dummy = 0;
             fonts.AddMemoryFont(memPtr, Properties.Resources.Pill_Gothic_600mg_Regular.Length);
             AddFontMemResourceEx(memPtr, (uint)Properties.Resources.Pill_Gothic_600mg_Regular.Length, IntPtr.Zero, ref dummy);
-            Marshal.FreeCoTaskMem(memPtr);
+            fontMemory[0] = memPtr;
             fontFamilyBackground = fonts.Families[0];
 
             fontArray = Properties.Resources.ARIALUNI;
@@ -49,7 +51,7 @@ namespace DorreTor
             Marshal.Copy(fontArray, 0, memPtr, fontArray.Length);
             fonts.AddMemoryFont(memPtr, Properties.Resources.ARIALUNI.Length);
             AddFontMemResourceEx(memPtr, (uint)Properties.Resources.ARIALUNI.Length, IntPtr.Zero, ref dummy);
-            Marshal.FreeCoTaskMem(memPtr);
+            fontMemory[1] = memPtr;
             fontFamilyButtons = fonts.Families[0];
         }
 
@@ -189,7 +191,7 @@ namespace DorreTor
             SetBackroundImage(Settings.BackgroundStart);
             DarkenLabels(false);
             SetWaitCursor(true);
-            ActiveControl = labelVersion;
+            this.Invoke(new Action(() => ActiveControl = labelVersion));
 
             while (!CheckForInternetConnection());
 
@@ -497,7 +499,7 @@ namespace DorreTor
 
         private void SetWaitCursor(bool state)
         {
-            UseWaitCursor = state;
+            this.Invoke(new Action(() => UseWaitCursor = state));
             // Same cursor refresh, so the UseWaitCursor change shows without the mouse moving.
             Cursor.Position = Cursor.Position;
         }
