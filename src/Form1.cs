@@ -20,7 +20,7 @@ namespace DorreTor
         private bool m_isRunning = false;
         private bool m_isResetRequested = false;
         private bool dragging = false;
-        private bool warningAccepted = false;
+        private volatile bool warningAccepted = false;
         private Point dragCursorPoint;
         private Point dragFormPoint;
         private readonly PrivateFontCollection fonts = new PrivateFontCollection();
