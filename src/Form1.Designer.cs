@@ -21,6 +21,7 @@ namespace DorreTor
             {
                 fonts.Dispose();
                 System.Array.ForEach(fontMemory, System.Runtime.InteropServices.Marshal.FreeCoTaskMem);
+                System.Array.Clear(fontMemory, 0, fontMemory.Length);
             }
             base.Dispose(disposing);
         }

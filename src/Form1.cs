@@ -24,7 +24,8 @@ namespace DorreTor
         private Point dragCursorPoint;
         private Point dragFormPoint;
         private readonly PrivateFontCollection fonts = new PrivateFontCollection();
-        // The collection reads its fonts from this memory, so Dispose frees it after the collection.
+        // The collection reads its fonts from this memory, so Dispose frees it after the collection,
+        // once, as Dispose may run more than once.
         private readonly IntPtr[] fontMemory = new IntPtr[2];
         private readonly FontFamily fontFamilyBackground;
         private readonly FontFamily fontFamilyButtons;
