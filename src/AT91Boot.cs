@@ -32,8 +32,7 @@ namespace DorreTor
 		// Variables
 		const int VENDOR_ID = 0x03eb;
 		const int PRODUCT_ID = 0x6124;
-		private static SerialPort comm => _comm;
-		private static SerialPort _comm = new SerialPort();
+		private static SerialPort comm = new SerialPort();
 
 		/// <summary>
 		/// Open resets ReadTimeout to 1000 ms, so a value set here only holds if it is set after
@@ -116,7 +115,6 @@ namespace DorreTor
 				// Any WMI failure leaves the list empty rather than throwing.
 				using (var searcher = new ManagementObjectSearcher("SELECT * FROM WIN32_SerialPort"))
 				{
-					var objList = searcher.Get().Cast<ManagementBaseObject>().ToList();
 					foreach( ManagementBaseObject device in searcher.Get().Cast<ManagementBaseObject>() )
 					{
 						var PNPDeviceID = device["PNPDeviceID"].ToString();
@@ -324,8 +322,7 @@ namespace DorreTor
 
 			// The reply fills data exactly.
 			byte[] R = Encoding.ASCII.GetBytes( 'R' + address.ToString("X8") + ',' + data.Length.ToString("X8") + '#' );
-			ErrCode ret = Execute( R, data );
-			return ret;
+			return Execute( R, data );
 		}
 
 		public static ErrCode Go(uint address )
