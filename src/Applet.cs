@@ -27,7 +27,7 @@ namespace DorreTor
         public const uint APPLET_ARGV4_ADDR = 0x20401058;
         public const uint APPLET_ARGV5_ADDR = 0x2040105C;
         /// <summary>
-        /// Caps argument slots; 30 words run from 0x20401048 to 0x201040BC.
+        /// Caps argument slots; 30 words run from 0x20401048 to 0x204010BC.
         /// </summary>
         public const int APPLET_MAX_ARGS = 30;
 
@@ -192,12 +192,10 @@ namespace DorreTor
 
         private Status SetArgs(Args args)
         {
-            AT91Boot.ErrCode ec;
-
             // Arguments are written from ARGV0 up, one 32-bit word per slot.
             for (int i = 0; i < args.Count; i++)
             {
-                if ((ec = AT91Boot.WriteInt(Args.Address(i), args[i])) != AT91Boot.ErrCode.AT91C_BOOT_OK)
+                if (AT91Boot.WriteInt(Args.Address(i), args[i]) != AT91Boot.ErrCode.AT91C_BOOT_OK)
                 {
                     Trace.Error("Can't write args");
                     return Status.APPLET_FAIL;
@@ -209,14 +207,13 @@ namespace DorreTor
 
         private Status GetArgs(Args args)
         {
-            AT91Boot.ErrCode ec;
             uint val;
 
             for (int i = 0; i < args.Count; i++)
             {
                 // Outputs are read back from the same slots the inputs used, so the applet
                 // overwrites its inputs.
-                if ((ec = AT91Boot.ReadInt(Args.Address(i), out val)) != AT91Boot.ErrCode.AT91C_BOOT_OK)
+                if (AT91Boot.ReadInt(Args.Address(i), out val) != AT91Boot.ErrCode.AT91C_BOOT_OK)
                 {
                     Trace.Error("Can't read args");
                     return Status.APPLET_FAIL;
