@@ -35,7 +35,7 @@ namespace DorreTor
 		private const int SECTOR_SIZE						= PAGE_SIZE * 256; //128 kByte
 		
 		/* Version of the FlashLoader applets */
-		public static  string AppletsVersion					{ get { return "2.16"; } }
+		public static  string AppletsVersion					{ get { return Applet.APPLETS_VERSION; } }
 
 		/* Defining a Trace instance & Format */
 		private static Trace	Trace;
