@@ -76,8 +76,7 @@ namespace DorreTor
 		{
 			Trace.Info("DETECT");
 			Trace.Debug("AT91Boot.Scan()");
-			string[] ret = AT91Boot.Scan();
-			return ret;
+			return AT91Boot.Scan();
 		}
 
 		// Support property
