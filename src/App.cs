@@ -3,7 +3,6 @@ namespace DorreTor
     using System.Diagnostics;
 
     using System.Windows.Forms;
-    using System.Security.Cryptography;
 
 
 

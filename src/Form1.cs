@@ -209,7 +209,7 @@ namespace DorreTor
                 // ms, can then start another.
                 while (true)
                 {
-            lock (m_lock)
+                    lock (m_lock)
                     {
                         if (m_isResetRequested)
                         {
